@@ -1,0 +1,8 @@
+using System.Xml.XPath;
+
+namespace KsefAPi.Visualization;
+
+/// <summary>
+/// Pairs each source XML path with its conversion outcome; equality compares values.
+/// </summary>
+public sealed record PdfRenderResult(string XmlPath, bool Success);
