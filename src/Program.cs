@@ -33,6 +33,9 @@ namespace KsefAPI
         /// </summary>
         private static void EnsureConsoleVisible()
         {
+            if (!OperatingSystem.IsWindows())
+                return;
+
             var hwnd = GetConsoleWindow();
 
             if (hwnd == IntPtr.Zero)

@@ -9,6 +9,7 @@ using KsefAPI.Ksef.Invoices.QueryMetadata;
 using KsefAPI.Ksef.Invoices.QueryMetadata.Common;
 using KsefAPI.Ksef.Invoices.Sessions;
 using KsefAPI.Security.Sessions;
+using FormCode = KsefAPI.Ksef.Invoices.Sessions.FormCode;
 
 namespace KsefAPI.Services.Ksef;
 
@@ -178,7 +179,7 @@ public static class KsefInvoicesService
 
             var result = new SentInvoiceFileResult(
                 FilePath: sent.File.FilePath,
-                DisplayName: Path.GetFileName(sent.File.FilePath),
+                FileName: Path.GetFileName(sent.File.FilePath),
                 InvoiceReferenceNumber: sent.InvoiceReferenceNumber,
                 Status: status);
 
@@ -337,9 +338,9 @@ public static class KsefInvoicesService
         }
 
         return new DownloadInvoicesPackageResult(
-            ExportReferenceNumber: exportResponse.ReferenceNumber,
-            OutputDirectoryPath: outputDir,
-            CompletedAt: status.CompletedDate,
+            ReferenceNumber: exportResponse.ReferenceNumber,
+            TargetDirectory: outputDir,
+            CompletedDate: status.CompletedDate,
             PackageExpirationDate: status.PackageExpirationDate,
             IsTruncated: status.Package.IsTruncated,
             InvoiceCount: status.Package.InvoiceCount,
@@ -416,14 +417,14 @@ public static class KsefInvoicesService
         // All files are packed and encrypted before the session opens. The open request has to
         // describe the parts that will be uploaded.
         var preparedBatch = await KsefBatchPayloadBuilder.BuildFromXmlFilesAsync(
-            filePaths: invoiceFiles.Select(x => x.FilePath).ToList(),
+            xmlFilePaths: invoiceFiles.Select(x => x.FilePath).ToList(),
             encryptionData: encryptionData,
             formCode: new FormCode(systemCode, schemaVersion, value),
             offlineMode: offlineMode);
 
         var openedSession = await KsefInvoicesClient.OpenBatchSessionAsync(
             httpClient,
-            preparedBatch.OpenRequest,
+            preparedBatch.OpenBatchSessionRequest,
             tokens.AccessToken.Token);
 
         // ToDictionary throws if the service returns two upload requests with the same ordinal

@@ -71,7 +71,7 @@ namespace KsefAPI.Ksef.Invoices.Sessions
 
             var zipBytes = BuildZip(xmlFiles);
 
-            // The hash is taken before encryption because the request's FileHashBase64 describes
+            // The hash is taken before encryption because the request's FileHash describes
             // the plain zip.
             var unencryptedZipSha256Base64 = KsefCryptographyService.ComputeSha256Base64(zipBytes);
 
@@ -108,21 +108,21 @@ namespace KsefAPI.Ksef.Invoices.Sessions
                 FormCode: formCode,
                 BatchFile: new BatchFile(
                     FileSize: zipBytes.Length,
-                    FileHashBase64: unencryptedZipSha256Base64,
+                    FileHash: unencryptedZipSha256Base64,
                     FileParts: encryptedParts.Select(p => new BatchFilePart(
                         OrdinalNumber: p.OrdinalNumber,
                         FileSize: p.Size,
-                        FileHashBase64: p.Sha256Base64)).ToList()),
+                        FileHash: p.Sha256Base64)).ToList()),
                 Encryption: new Encryption(
-                    EncryptedSymmetricKeyBase64: encryptionData.EncryptedSymmetricKey,
-                    InitializationVectorBase64: encryptionData.InitializationVector),
+                    EncryptedSymmetricKey: encryptionData.EncryptedSymmetricKey,
+                    InitializationVector: encryptionData.InitializationVector),
                 OfflineMode: offlineMode);
 
             return new PreparedBatchPackage(
                 UnencryptedZipBytes: zipBytes,
                 EncryptedZipBytes: encryptedZipBytes,
                 EncryptedZipSha256Base64: encryptedZipSha256Base64,
-                Parts: encryptedParts,
+                EncryptedParts: encryptedParts,
                 OpenBatchSessionRequest: openBatchSessionRequest);
         }
 

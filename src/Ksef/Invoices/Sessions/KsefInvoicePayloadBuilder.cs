@@ -67,15 +67,15 @@ namespace KsefAPI.Ksef.Invoices.Sessions
             var encryptedInvoiceSha256Base64 = KsefCryptographyService.ComputeSha256Base64(encryptedInvoiceBytes);
 
             var request = new SendOnlineSessionInvoiceRequest(
-                InvoiceHashBase64: invoiceSha256Base64,
+                InvoiceHash: invoiceSha256Base64,
                 InvoiceSize: invoiceBytes.LongLength,
-                EncryptedInvoiceHashBase64: encryptedInvoiceSha256Base64,
+                EncryptedInvoiceHash: encryptedInvoiceSha256Base64,
                 EncryptedInvoiceSize: encryptedInvoiceBytes.LongLength,
-                EncryptedInvoiceContentBase64: Convert.ToBase64String(encryptedInvoiceBytes),
+                EncryptedInvoiceContent: Convert.ToBase64String(encryptedInvoiceBytes),
                 OfflineMode: offlineMode);
 
             return new PreparedInvoiceForSession(
-                InvoiceBytes: invoiceBytes,
+                OriginalInvoiceBytes: invoiceBytes,
                 EncryptedInvoiceBytes: encryptedInvoiceBytes,
                 Request: request);
         }
