@@ -197,7 +197,7 @@ public static class InvoiceRules
                 new XElement("DataWystawieniaFaktury", stored.Fa.IssueDate.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)),
                 new XElement("DataNadaniaNumeruKSeF", stored.AcceptedDate.ToString("O", CultureInfo.InvariantCulture)),
                 new XElement("SkrotDokumentu", stored.InvoiceHash)));
-        return new XDocument(new XDeclaration("1.0", "utf-8", null), upo).Declaration + upo.ToString();
+        return $"{new XDeclaration("1.0", "utf-8", null)}{Environment.NewLine}{upo}";
     }
 
     /// <summary>

@@ -60,13 +60,16 @@ public sealed class StubState
     /// </summary>
     public (byte[] Key, byte[] Iv)? UnwrapKey(EncryptionBody? encryption)
     {
+        if (encryption is null)
+            return null;
+
         try
         {
-            var key = Key.Decrypt(Convert.FromBase64String(encryption!.EncryptedSymmetricKey), RSAEncryptionPadding.OaepSHA256);
+            var key = Key.Decrypt(Convert.FromBase64String(encryption.EncryptedSymmetricKey), RSAEncryptionPadding.OaepSHA256);
             var iv = Convert.FromBase64String(encryption.InitializationVector);
             return key.Length == 32 && iv.Length == 16 ? (key, iv) : null;
         }
-        catch (Exception ex) when (ex is CryptographicException or FormatException or NullReferenceException)
+        catch (Exception ex) when (ex is CryptographicException or FormatException)
         {
             return null;
         }

@@ -22,21 +22,19 @@ public static class KsefInvoicesClient
         DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull
     };
 
-    public static async Task<PagedInvoiceResponse> QueryInvoiceMetadataAsync(
+    public static Task<PagedInvoiceResponse> QueryInvoiceMetadataAsync(
         HttpClient httpClient,
         InvoiceQueryFilters filters,
         string accessToken,
         int pageOffset,
         int pageSize,
         SortOrder sortOrder)
-    {
-        return await SendAsync<PagedInvoiceResponse>(
+        => SendAsync<PagedInvoiceResponse>(
             httpClient,
             HttpMethod.Post,
             $"invoices/query/metadata?pageOffset={pageOffset}&pageSize={pageSize}&sortOrder={sortOrder}",
             accessToken,
             JsonContent.Create(filters, options: JsonOptions));
-    }
 
     public static async Task<byte[]> GetInvoiceAsync(HttpClient httpClient, string ksefNumber, string accessToken)
     {
