@@ -168,6 +168,9 @@ v2.MapGet("/permissions/attachments/status", (HttpRequest request) => WithAccess
 // --- Sessions ---
 IResult OpenSession(HttpRequest request, OpenSessionBody body, bool online) => WithAccess(request, nip =>
 {
+    if (!online && (body.BatchFile is null || body.BatchFile.FileParts.Count == 0))
+        return Error(400, "Brak opisu pliku wsadowego");
+
     var session = new Session
     {
         ReferenceNumber = StubState.NewReference(online ? "SO" : "SB"),
@@ -180,8 +183,6 @@ IResult OpenSession(HttpRequest request, OpenSessionBody body, bool online) => W
 
     if (session.Encryption is null)
         session.SetStatus(415, "Błąd odszyfrowania dostarczonego klucza");
-    else if (!online && (body.BatchFile is null || body.BatchFile.FileParts.Count == 0))
-        return Error(400, "Brak opisu pliku wsadowego");
     else
         session.SetStatus(100, online ? "Sesja interaktywna otwarta" : "Sesja wsadowa otwarta");
 
