@@ -11,7 +11,7 @@ revision=$(python3 -c 'import json,sys; print(next(b["revision"] for b in json.l
 
 case "$(uname -m)" in
   x86_64) executable="chrome-headless-shell-linux64/chrome-headless-shell" ;;
-  aarch64|arm64) executable="chrome-linux/headless_shell" ;;
+  aarch64|arm64) executable="chrome-headless-shell-linux-arm64/chrome-headless-shell" ;;
   *) echo "unsupported architecture: $(uname -m)" >&2; exit 1 ;;
 esac
 
