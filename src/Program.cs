@@ -136,10 +136,10 @@ namespace KsefAPI
             catch (Exception ex)
             {
                 Log.Fatal(ex, "Application error");
-                Console.Error.WriteLine(ex.Message); 
-                // After an unexpected error the console is shown and held for 5 seconds, so the
-                // message can be read.
+                // After an unexpected error the console is shown before the message is written to
+                // it, and held for 5 seconds, so the message can be read.
                 EnsureConsoleVisible();
+                Console.Error.WriteLine(ex.Message); 
                 Console.WriteLine();
                 await Task.Delay(5000);
                 return -1; // Unknown error

@@ -60,10 +60,21 @@ public sealed class InvoicePdfRenderer : IAsyncDisposable
         // Playwright and Chromium start only after the XSL has loaded, so a bad stylesheet fails
         // fast without leaving a browser process running.
         var playwright = await Playwright.CreateAsync();
-        var browser = await playwright.Chromium.LaunchAsync(new BrowserTypeLaunchOptions
+        IBrowser browser;
+
+        // When Chromium fails to start, Playwright is disposed so its driver does not stay running.
+        try
         {
-            Headless = headless
-        });
+            browser = await playwright.Chromium.LaunchAsync(new BrowserTypeLaunchOptions
+            {
+                Headless = headless
+            });
+        }
+        catch
+        {
+            playwright.Dispose();
+            throw;
+        }
 
         return new InvoicePdfRenderer(playwright, browser, xslt);
     }
