@@ -7,7 +7,7 @@ using System.Xml;
 using System.Xml.Linq;
 using System.Xml.Xsl;
 
-namespace KsefAPi.Visualization;
+namespace KsefAPI.Visualization;
 
 /// <summary>
 /// Renders invoice XML to A4 PDFs by applying an XSL stylesheet and printing the HTML in Chromium.
@@ -109,7 +109,7 @@ public sealed class InvoicePdfRenderer : IAsyncDisposable
     /// <summary>
     /// Generuje PDF-y dla wielu plików XML
     /// </summary>
-    public async Task<IReadOnlyList<PdfRenderResult>> TryRenderManyPDfsAsync(List<string> xmlPaths)
+    public async Task<IReadOnlyList<PdfRenderResult>> TryRenderManyPdfsAsync(List<string> xmlPaths)
     {
         List<PdfRenderResult> results = new();
 

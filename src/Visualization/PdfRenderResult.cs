@@ -1,6 +1,6 @@
 using System.Xml.XPath;
 
-namespace KsefAPi.Visualization;
+namespace KsefAPI.Visualization;
 
 /// <summary>
 /// Pairs each source XML path with its conversion outcome; equality compares values.

@@ -1,5 +1,5 @@
 using System.Diagnostics;
-using KsefAPi.Visualization;
+using KsefAPI.Visualization;
 
 namespace KsefAPI.Tests;
 
@@ -13,7 +13,7 @@ public class PdfTests
         File.WriteAllText(xmlPath, Invoices.Fa3("1111111111", "2222222222", "FV/PDF/7"));
 
         await using var renderer = await InvoicePdfRenderer.CreateAsync(Path.Combine(Paths.RepositoryRoot, "src", "Data", "styl.xsl"));
-        var results = await renderer.TryRenderManyPDfsAsync([xmlPath, Path.Combine(dir, "missing.xml")]);
+        var results = await renderer.TryRenderManyPdfsAsync([xmlPath, Path.Combine(dir, "missing.xml")]);
 
         Assert.Equal([true, false], results.Select(r => r.Success));
         var text = PdfText(Path.ChangeExtension(xmlPath, ".pdf"));

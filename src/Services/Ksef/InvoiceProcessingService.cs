@@ -3,7 +3,7 @@ using KsefAPI.Ksef.Invoices;
 using KsefAPI.Ksef.Invoices.Exports;
 using KsefAPI.Ksef.Invoices.QueryMetadata;
 using KsefAPI.Ksef.Invoices.Sessions;
-using KsefAPi.Visualization;
+using KsefAPI.Visualization;
 using Microsoft.Playwright;
 using Serilog;
 using System.IO.Compression;
