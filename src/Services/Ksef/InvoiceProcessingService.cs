@@ -29,7 +29,7 @@ namespace KsefAPI.Services.Ksef
             ArgumentNullException.ThrowIfNull(tokens);
             ArgumentNullException.ThrowIfNull(baseDirPath);
 
-            List<InvoiceSummary> invoices = await KsefInvoicesService.GetAllInvoiceMetadatasFromDataRangeAsync(
+            List<InvoiceSummary> invoices = await KsefInvoicesService.GetAllInvoiceMetadatasFromDateRangeAsync(
                 httpClient,
                 dateFrom,
                 dateTo,
@@ -312,7 +312,7 @@ namespace KsefAPI.Services.Ksef
             HttpClient httpClient,
             AuthTokensResponse tokens,
             string baseDirPath,
-            bool AutoGeneratePdf,
+            bool autoGeneratePdf,
             DateOnly dateFrom,
             DateOnly? dateTo = default)
         {
@@ -394,7 +394,7 @@ namespace KsefAPI.Services.Ksef
                 packageResult.ReferenceNumber,
                 extractedXmlFilesCount);
 
-            if (AutoGeneratePdf)
+            if (autoGeneratePdf)
             {
                 string xsltPath = Path.Combine(baseDirPath, "Data", "styl.xsl");
 

@@ -15,7 +15,7 @@ namespace KsefAPI.Services.Ksef;
 
 public static class KsefInvoicesService
 {
-     public static async Task<List<InvoiceSummary>> GetAllInvoiceMetadatasFromDataRangeAsync(
+     public static async Task<List<InvoiceSummary>> GetAllInvoiceMetadatasFromDateRangeAsync(
             HttpClient httpClient, 
             DateOnly dateFrom, 
             DateOnly? dateTo, 
