@@ -487,27 +487,11 @@ namespace KsefAPI.Services.Ksef
                 InvoiceFileToSend localFile = invoicesToSend[i];
                 SessionInvoiceStatusResponse sessionInvoiceStatus = orderedSessionInvoices[i];
 
-                // This builds a field-by-field copy of the session status for the result record,
-                // with every field taken unchanged from sessionInvoiceStatus.
-                var sessionInvoiceWithEffectiveReference = new SessionInvoiceStatusResponse(
-                    OrdinalNumber: sessionInvoiceStatus.OrdinalNumber,
-                    InvoiceNumber: sessionInvoiceStatus.InvoiceNumber,
-                    KsefNumber: sessionInvoiceStatus.KsefNumber,
-                    ReferenceNumber: sessionInvoiceStatus.ReferenceNumber,
-                    InvoiceHash: sessionInvoiceStatus.InvoiceHash,
-                    InvoiceFileName: sessionInvoiceStatus.InvoiceFileName,
-                    AcquisitionDate: sessionInvoiceStatus.AcquisitionDate,
-                    InvoicingDate: sessionInvoiceStatus.InvoicingDate,
-                    PermanentStorageDate: sessionInvoiceStatus.PermanentStorageDate,
-                    UpoDownloadUrl: sessionInvoiceStatus.UpoDownloadUrl,
-                    UpoDownloadUrlExpirationDate: sessionInvoiceStatus.UpoDownloadUrlExpirationDate,
-                    Status: sessionInvoiceStatus.Status);
-
                 SentInvoiceFileResult mappedResult = new(
                     FilePath: localFile.FilePath,
                     FileName: Path.GetFileName(localFile.FilePath),
                     InvoiceReferenceNumber: sessionInvoiceStatus.ReferenceNumber,
-                    Status: sessionInvoiceWithEffectiveReference);
+                    Status: sessionInvoiceStatus);
 
                 // A 200 status without a KSeF number is treated as a failure, since
                 // MoveSuccessfulInvoicesToSent throws when there is no number.
