@@ -1,6 +1,5 @@
 using System.Globalization;
 using KsefAPI.Configuration;
-using KsefAPI.Ksef.Auth;
 using KsefAPI.Logging;
 using KsefAPI.Services.Ksef;
 using Serilog;

@@ -4,7 +4,6 @@ using KsefAPI.Ksef.Invoices.Exports;
 using KsefAPI.Ksef.Invoices.QueryMetadata;
 using KsefAPI.Ksef.Invoices.Sessions;
 using KsefAPI.Visualization;
-using Microsoft.Playwright;
 using Serilog;
 using System.IO.Compression;
 using System.Text;

@@ -1,6 +1,3 @@
-using System.IO.Compression;
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
 using KsefAPI.Ksef.Auth;
 using KsefAPI.Ksef.Invoices;
