@@ -92,7 +92,7 @@ namespace KsefAPI
                 catch (Exception ex)
                 {
                     Log.Fatal(ex, "Nie udało się sprawdzić uprawnienia do wysyłki faktur z załącznikami ani zapisać wyniku do pliku INI.");
-                    return 3; // nie udało się sprawdzić uprawnienia do wysyłki faktur z załącznikami
+                    return ApplicationExitCodes.AttachmentPermissionCheckFailed; // nie udało się sprawdzić uprawnienia do wysyłki faktur z załącznikami
                 }
 
                 // 2) wysyłanie faktur z .xml z pliku EXPORTS do KSeF API
@@ -108,7 +108,7 @@ namespace KsefAPI
                 catch (Exception ex)
                 {
                     Log.Fatal(ex, "Wysyłka faktur do KSeF nie powiodła się.");
-                    return 2;
+                    return ApplicationExitCodes.ExportFailed;
                 }
 
                 // 3) pobierane faktury z KSeF API do IMPORTS
@@ -127,10 +127,10 @@ namespace KsefAPI
                     catch (Exception ex)
                     {
                         Log.Fatal(ex, "Import faktur z KSeF nie powiódł się.");
-                        return 1;
+                        return ApplicationExitCodes.ImportFailed;
                     }
                 }
-                return 0; // Success
+                return ApplicationExitCodes.Success;
             }
             catch (Exception ex)
             {
@@ -141,7 +141,7 @@ namespace KsefAPI
                 Console.Error.WriteLine(ex.Message); 
                 Console.WriteLine();
                 await Task.Delay(5000);
-                return -1; // Unknown error
+                return ApplicationExitCodes.UnknownError;
             }
             finally
             {
@@ -198,7 +198,7 @@ namespace KsefAPI
         private sealed record ProgramParameters(DateOnly DateFrom, DateOnly? DateTo);
 
         /// <summary>
-        /// These mirror the literal values returned in Main and must stay in step with them.
+        /// The values Main returns.
         /// </summary>
         public static class ApplicationExitCodes
         {
